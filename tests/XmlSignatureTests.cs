@@ -9,7 +9,7 @@ namespace Security.Tests
 {
     public class XmlSignatureTests
     {
-        public static readonly X509Certificate2 Signer = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "signer.pfx"), "test");
+        public static readonly X509Certificate2 Signer = new X509Certificate2(X509Certificate2UtilTests.Data("signer.pfx"), "test");
 
         public static string UnsignedFile()
         {
