@@ -8,7 +8,7 @@ using XmlSigning;
 namespace Security.Tests
 {
     /// <summary>
-    /// Puts the signer with its key into the current user's personal store, and takes it out again.
+    /// Puts the signer with its key into the current user's personal store and trusts it, and takes both out again.
     /// </summary>
     public class SignerInStore : IDisposable
     {
@@ -21,6 +21,7 @@ namespace Security.Tests
         {
             Certmgr("-importKey -c -p test My signer.pfx");
             Certmgr("-add -c My signer.cer");
+            Certmgr("-add -c Trust signer.cer");
             X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadOnly);
             for (int i = 0; i < store.Certificates.Count; i++)
@@ -47,10 +48,20 @@ namespace Security.Tests
             store.Open(OpenFlags.ReadWrite);
             store.Remove(Signer);
             store.Close();
+            X509Store trust = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            trust.Open(OpenFlags.ReadWrite);
+            trust.Remove(Signer);
+            trust.Close();
         }
     }
 
-    public class StoreTests : IClassFixture<SignerInStore>
+    [CollectionDefinition("Signer in store")]
+    public class SignerInStoreCollection : ICollectionFixture<SignerInStore>
+    {
+    }
+
+    [Collection("Signer in store")]
+    public class StoreTests
     {
         readonly SignerInStore store;
 

@@ -7,6 +7,7 @@ using XmlSigning;
 
 namespace Security.Tests
 {
+    [Collection("Signer in store")]
     public class XmlSignatureTests
     {
         public static readonly X509Certificate2 Signer = new X509Certificate2(X509Certificate2UtilTests.Data("signer.pfx"), "test");
@@ -36,6 +37,7 @@ namespace Security.Tests
         public void ValidatesTheSignersChainOffline()
         {
             Assert.True(XmlSignature.ValidateCert(Signer, false));
+            Assert.False(XmlSignature.ValidateCert(new X509Certificate2(X509Certificate2UtilTests.Data("other.der")), false));
         }
 
         [Fact]
@@ -63,6 +65,10 @@ namespace Security.Tests
             doc.Save(fileName);
             Assert.False(XmlSignature.VerifySignedXml(fileName));
             Assert.False(XmlSignature.VerifySignedXml(doc));
+
+            fileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "stranger.xml");
+            Assert.False(XmlSignature.VerifySignedXml(fileName));
+            Assert.False(XmlSignature.VerifySignedXml(Load(fileName)));
         }
 
         [Fact]

@@ -96,8 +96,8 @@ namespace XmlSigning
             // wait no more than 30 seconds for download to complete
             chain.ChainPolicy.UrlRetrievalTimeout = new TimeSpan(0, 0, 30);
 
-            // set all verification flags (ignore the corresponding chain errors)
-            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
+            // set no verification flags (ignore no chain errors)
+            chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 
             return chain.Build(certificate);
         }
@@ -304,6 +304,7 @@ namespace XmlSigning
         public static bool VerifySignedXml(String fileName)
         {
             SignedXml signedXml;
+            X509Certificate2 xc;
             try
             {
                 XmlDocument doc = new XmlDocument();
@@ -312,7 +313,7 @@ namespace XmlSigning
                     doc.Load(rdr);
                     rdr.Close();
                 }
-                X509Certificate xc = GetCertificatFromSignedXML.getCertificateFromSignedXMLFile(fileName);
+                xc = new X509Certificate2(GetCertificatFromSignedXML.getCertificateFromSignedXMLFile(fileName));
                 signedXml = new SignedXml(doc);
                 XmlNode sigNode = doc.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#")[0];
                 signedXml.LoadXml((XmlElement)sigNode);
@@ -321,15 +322,16 @@ namespace XmlSigning
             {
                 return false;
             }
-            return signedXml.CheckSignature();
+            return signedXml.CheckSignature(xc, false);
         }
 
         public static bool VerifySignedXml(XmlDocument xmldoc)
         {
             SignedXml signedXml;
+            X509Certificate2 xc;
             try
             {
-                X509Certificate xc = GetCertificatFromSignedXML.getCertificateFromSignedXMLFile(xmldoc);
+                xc = new X509Certificate2(GetCertificatFromSignedXML.getCertificateFromSignedXMLFile(xmldoc));
                 signedXml = new SignedXml(xmldoc);
                 XmlNode sigNode = xmldoc.GetElementsByTagName("Signature", "http://www.w3.org/2000/09/xmldsig#")[0];
                 signedXml.LoadXml((XmlElement)sigNode);
@@ -338,7 +340,7 @@ namespace XmlSigning
             {
                 return false;
             }
-            return signedXml.CheckSignature();
+            return signedXml.CheckSignature(xc, false);
         }
     }
 
