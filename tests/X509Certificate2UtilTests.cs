@@ -2,6 +2,13 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Xunit;
 
 namespace Security.Tests
@@ -11,6 +18,22 @@ namespace Security.Tests
         public static byte[] Data(string name)
         {
             return File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name));
+        }
+
+        // a self-signed certificate valid from notBefore to notAfter
+        static X509Certificate2 Certificate(DateTime notBefore, DateTime notAfter)
+        {
+            RsaKeyPairGenerator keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(BigInteger.One);
+            generator.SetIssuerDN(new X509Name("CN=Today"));
+            generator.SetSubjectDN(new X509Name("CN=Today"));
+            generator.SetNotBefore(notBefore);
+            generator.SetNotAfter(notAfter);
+            generator.SetPublicKey(pair.Public);
+            return new X509Certificate2(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private)).GetEncoded());
         }
 
         [Fact]
@@ -55,6 +78,10 @@ namespace Security.Tests
             X509Certificate2Util.X509Certificate2Util.CheckValidity(new X509Certificate2(Data("signer.cer")));
             Assert.Equal("The Certificate has expired", Assert.Throws<CryptographicException>(() => X509Certificate2Util.X509Certificate2Util.CheckValidity(new X509Certificate2(Data("expired.der")))).Message);
             Assert.Equal("The Certificate is not yet valid", Assert.Throws<CryptographicException>(() => X509Certificate2Util.X509Certificate2Util.CheckValidity(new X509Certificate2(Data("future.der")))).Message);
+
+            // valid since a second ago, and expired a second ago
+            X509Certificate2Util.X509Certificate2Util.CheckValidity(Certificate(DateTime.UtcNow.AddSeconds(-1), DateTime.UtcNow.AddDays(1)));
+            Assert.Equal("The Certificate has expired", Assert.Throws<CryptographicException>(() => X509Certificate2Util.X509Certificate2Util.CheckValidity(Certificate(DateTime.UtcNow.AddDays(-1), DateTime.UtcNow.AddSeconds(-1)))).Message);
         }
     }
 }

@@ -130,13 +130,13 @@ namespace X509Certificate2Util
 		{
 			DateTime effecDate = DateTime.Parse(cert.GetEffectiveDateString());
 			DateTime expirDate = DateTime.Parse(cert.GetExpirationDateString());
-			if(expirDate < DateTime.Today)
+			if(expirDate < DateTime.Now)
             {
                 throw new CryptographicException("The Certificate has expired");
 
             }
 
-            if(effecDate > DateTime.Today)
+            if(effecDate > DateTime.Now)
             {
                 throw new CryptographicException("The Certificate is not yet valid");
 
