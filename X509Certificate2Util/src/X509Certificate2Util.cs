@@ -19,7 +19,7 @@ namespace X509Certificate2Util
 		#region constructors
 		public X509Certificate2Util(X509Certificate2 Certificate)
 		{
-			card = new X509Certificate2((System.Security.Cryptography.X509Certificates.X509Certificate)Certificate);
+			card = new X509Certificate2(Certificate);
 			chain = new Org.BouncyCastle.X509.X509Certificate[] { new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(Certificate.RawData) };
 		}
 		

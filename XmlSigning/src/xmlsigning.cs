@@ -35,7 +35,7 @@ namespace XmlSigning
             }
             catch (Exception exMsg)
             {
-                return exMsg.Message.ToString();
+                return exMsg.Message;
             }
         }
         private static string getCertificateString(X509Certificate2 cert1)
@@ -132,7 +132,7 @@ namespace XmlSigning
 
                 //Add signer element
                 XmlElement signedByElem = doc.CreateElement("SignedBy");
-                signedByElem.InnerText = myCert.Subject.ToString();
+                signedByElem.InnerText = myCert.Subject;
                 doc.DocumentElement.AppendChild(signedByElem);
 
                 //Add expiry date element
@@ -140,8 +140,7 @@ namespace XmlSigning
                 certExpiryDateElem.InnerText = myCert.GetExpirationDateString();
                 doc.DocumentElement.AppendChild(certExpiryDateElem);
 
-                RSACryptoServiceProvider key = new RSACryptoServiceProvider();
-                key = (RSACryptoServiceProvider)myCert.PrivateKey;
+                RSACryptoServiceProvider key = (RSACryptoServiceProvider)myCert.PrivateKey;
 
                 SignedXml signedXml = new SignedXml(doc);
 
@@ -197,7 +196,7 @@ namespace XmlSigning
             }
             catch (Exception exMsg)
             {
-                return exMsg.Message.ToString();
+                return exMsg.Message;
             }
         }
 
@@ -227,7 +226,7 @@ namespace XmlSigning
 
                     //Add signer element
                     XmlElement signedByElem = doc.CreateElement("SignedBy");
-                    signedByElem.InnerText = myCert.Subject.ToString();
+                    signedByElem.InnerText = myCert.Subject;
                     doc.DocumentElement.AppendChild(signedByElem);
 
                     //Add expiry date element
@@ -235,8 +234,7 @@ namespace XmlSigning
                     certExpiryDateElem.InnerText = myCert.GetExpirationDateString();
                     doc.DocumentElement.AppendChild(certExpiryDateElem);
 
-                    RSACryptoServiceProvider key = new RSACryptoServiceProvider();
-                    key = (RSACryptoServiceProvider)myCert.PrivateKey;
+                    RSACryptoServiceProvider key = (RSACryptoServiceProvider)myCert.PrivateKey;
 
                     SignedXml signedXml = new SignedXml(doc);
 
@@ -297,7 +295,7 @@ namespace XmlSigning
             }
             catch (Exception exMsg)
             {
-                return exMsg.Message.ToString();
+                return exMsg.Message;
             }
         }
 
@@ -372,20 +370,19 @@ namespace XmlSigning
     {
         public static X509Certificate getCertificateFromSignedXMLFile(string signedXmlFile)
         {
-            string f = signedXmlFile;
             if (!System.IO.File.Exists(signedXmlFile))
             {
                 Console.WriteLine("File {0} not found", signedXmlFile);
                 return null;
             }
-            XmlDocument x = new XmlDocument();
-            x.Load(f);
-            XmlNodeList l = x.GetElementsByTagName("X509Certificate");
+            XmlDocument doc = new XmlDocument();
+            doc.Load(signedXmlFile);
+            XmlNodeList l = doc.GetElementsByTagName("X509Certificate");
             byte[] cert = null;
             for (int i = 0; i < l.Count; i++)
             {
                 String x509CertBase64 = l[i].InnerXml;
-                Console.WriteLine("---- X509 Certificates in xigned XML document '{0}' ----\n", f);
+                Console.WriteLine("---- X509 Certificates in xigned XML document '{0}' ----\n", signedXmlFile);
                 try
                 {
                     cert = Convert.FromBase64String(x509CertBase64);
