@@ -69,7 +69,7 @@ namespace XmlSigning
             //cspparams
             CspParameters csp = new CspParameters();
             csp.ProviderName = "Datakey RSA CSP";
-            csp.KeyNumber = 2;
+            csp.KeyNumber = (int)KeyNumber.Signature;
             csp.KeyContainerName = "MY";
             return new RSACryptoServiceProvider(csp);
         }
